@@ -605,3 +605,59 @@ public sealed record ReplicationNodeStatus(
 /// promotion waits to apply up to it.</param>
 /// <param name="CatchUpTimeoutMs">How long this node may take to reach <paramref name="HandoffSeq"/>.</param>
 public sealed record PromoteRequest(long Epoch, string FromPrimaryId, ulong HandoffSeq, int CatchUpTimeoutMs);
+
+/// <summary>A node's part in replication. Persisted as its number, so a fresh state is a replica.</summary>
+public enum ReplicationRole
+{
+    /// <summary>Follows a primary and applies its stream; refuses writes.</summary>
+    Replica,
+    /// <summary>Takes writes.</summary>
+    Primary,
+    /// <summary>A primary that has closed its writes to hand the role to another node.</summary>
+    HandingOff,
+}
+
+/// <summary>What became of a handoff.</summary>
+public enum SwitchoverOutcome
+{
+    /// <summary>The target is primary and this node follows it.</summary>
+    Completed,
+    /// <summary>The target refused the epoch, so this node writes again, in an epoch above every promise.</summary>
+    Aborted,
+    /// <summary>The target's answer is not known; writes stay closed until a later resolve settles it.</summary>
+    Unresolved,
+    /// <summary>Refused before anything changed.</summary>
+    Rejected,
+}
+
+/// <summary>The answer of <see cref="SwitchoverNode.HandOffAsync"/> or <see cref="SwitchoverNode.ResolveAsync"/>.</summary>
+/// <param name="Outcome">What became of the role.</param>
+/// <param name="Epoch">This node's epoch, or the new primary's, after it.</param>
+/// <param name="HandoffSeq">The last sequence written before the handoff; 0 when there was none.</param>
+/// <param name="WritesHeld">How long writes were held.</param>
+/// <param name="Reason">Why it did not simply complete, or <see langword="null"/>.</param>
+public sealed record SwitchoverResult(
+    SwitchoverOutcome Outcome,
+    long Epoch,
+    ulong HandoffSeq,
+    TimeSpan WritesHeld,
+    string? Reason = null)
+{
+    /// <summary>A refusal before anything changed: no handoff point, nothing held.</summary>
+    public static SwitchoverResult Rejected(long epoch, string reason) =>
+        new(SwitchoverOutcome.Rejected, epoch, 0, TimeSpan.Zero, reason);
+}
+
+/// <summary>A replica's answer to a <see cref="PromoteRequest"/>.</summary>
+/// <param name="Promoted">Whether it became primary.</param>
+/// <param name="Epoch">The epoch it promoted into or, refusing, the epoch it has promised.</param>
+/// <param name="Role">Its role after the request.</param>
+/// <param name="Reason">Why it refused, or <see langword="null"/>.</param>
+public sealed record PromoteResult(bool Promoted, long Epoch, ReplicationRole Role, string? Reason = null);
+
+/// <summary>Whether a replica's log can follow the checking node; see <see cref="SwitchoverNode.CheckReplicaLog"/>.</summary>
+/// <param name="Applicable">False when the checking node is itself a replica.</param>
+/// <param name="Reconcilable">Whether the replica's log can follow this node.</param>
+/// <param name="Epoch">This node's epoch.</param>
+/// <param name="Epochs">This node's serialized epoch table, for the replica to merge or adopt.</param>
+public sealed record ReplicaLogCheck(bool Applicable, bool Reconcilable, long Epoch, string Epochs);
