@@ -273,7 +273,7 @@ public sealed class SwitchoverTests : IDisposable
         var (_, b) = Pair();
 
         Assert.Contains("not c", (await b.Sw.HandlePromoteAsync(new PromoteRequest(2, "c", 2, 1000))).Reason);
-        var late = b.Sw.HandlePromoteAsync(new PromoteRequest(2, "a", 3, 100));
+        var late = b.Sw.HandlePromoteAsync(new PromoteRequest(2, "a", 3, 500));
         var second = b.Sw.HandlePromoteAsync(new PromoteRequest(3, "a", 2, 1000));
         Assert.True(second.IsCompleted);
         Assert.Contains("already in progress", (await second).Reason);
