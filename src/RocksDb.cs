@@ -12,15 +12,9 @@ public sealed class RocksDb : IDisposable
     private const string Lib = "rocksdb";
 
     private IntPtr _db;
-    private readonly IntPtr _options;
-    private readonly IntPtr _writeOptions;
+    private readonly IntPtr _writeOptions = rocksdb_writeoptions_create();
 
-    private RocksDb(IntPtr db, IntPtr options)
-    {
-        _db = db;
-        _options = options;
-        _writeOptions = rocksdb_writeoptions_create();
-    }
+    private RocksDb(IntPtr db) => _db = db;
 
     /// <summary>Opens the database in <paramref name="path"/>, creating it when missing.</summary>
     public static RocksDb Open(string path)
@@ -28,13 +22,10 @@ public sealed class RocksDb : IDisposable
         var options = rocksdb_options_create();
         rocksdb_options_set_create_if_missing(options, 1);
         var db = rocksdb_open(options, path, out var error);
-        if (error != IntPtr.Zero)
-        {
-            // Open created the options, so a failed open frees them before throwing.
-            rocksdb_options_destroy(options);
-            ThrowError(error);
-        }
-        return new RocksDb(db, options);
+        // The database keeps its own copy of the options, so they are freed whether or not it opened.
+        rocksdb_options_destroy(options);
+        if (error != IntPtr.Zero) ThrowError(error);
+        return new RocksDb(db);
     }
 
     /// <summary>Writes <paramref name="value"/> under <paramref name="key"/>, both as UTF-8. Each put
@@ -63,7 +54,6 @@ public sealed class RocksDb : IDisposable
         rocksdb_close(_db);
         _db = IntPtr.Zero;
         rocksdb_writeoptions_destroy(_writeOptions);
-        rocksdb_options_destroy(_options);
     }
 
     // The C API hands errors back as a malloc'd string that the caller frees.
