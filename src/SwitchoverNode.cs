@@ -437,7 +437,7 @@ public sealed class SwitchoverNode
 
             _rejected = false;
             // The catch-up deadline starts here, on this node's clock. DetachDatabase and
-            // HandleRejectEpochAsync can cancel it early.
+            // HandleRejectEpochAsync can cancel it early, and so can ForcePromoteAsync.
             _promotionCts = new CancellationTokenSource(request.CatchUpTimeoutMs);
             // Both the first caller and any waiter in HandleRejectEpochAsync observe this same
             // task.
@@ -475,7 +475,7 @@ public sealed class SwitchoverNode
 
             lock (_gate)
             {
-                // _rejected is set by HandleRejectEpochAsync, and _db is cleared by
+                // _rejected is set by HandleRejectEpochAsync or ForcePromoteAsync, and _db is cleared by
                 // DetachDatabase. Either one stops the epoch from being counted, even after
                 // catch-up succeeded.
                 if (_rejected || _db is null)
@@ -556,12 +556,23 @@ public sealed class SwitchoverNode
             // concurrent promote request cannot reuse it.
             epoch = _state.PromisedEpoch + 1;
             _state.Promise(epoch);
+            // A handoff promotion still catching up or detaching must not complete under the older
+            // epoch this one supersedes.
+            if (_promotion != null)
+            {
+                _rejected = true;
+                _promotionCts?.Cancel();
+            }
         }
 
         await _detachFromPrimaryAsync(CancellationToken.None).ConfigureAwait(false);
 
         lock (_gate)
         {
+            // DetachDatabase may have run while the applier stopped. The node then stays a replica,
+            // with the promise kept, as a refused handoff promotion leaves it.
+            if (_db is null)
+                throw new InvalidOperationException($"{_nodeId} detached its database before the promotion completed");
             // Entries already applied stay below the new epoch's first sequence. For example, at
             // sequence 500 the new epoch starts at 501.
             _state.StartEpoch(_db!.GetLatestSequenceNumber() + 1, epoch);

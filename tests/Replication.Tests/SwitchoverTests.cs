@@ -224,6 +224,22 @@ public sealed class SwitchoverTests : IDisposable
     }
 
     [Fact]
+    public async Task ForcePromote_EndsAPendingHandoffPromotionAndRefusesOnceTheDatabaseIsDetached()
+    {
+        var (_, b) = Pair();
+        Task<long>? forced = null;
+        b.OnDetach = () => { b.OnDetach = null; forced = b.Sw.ForcePromoteAsync(); }; // while the promotion detaches
+        Assert.False((await b.Sw.HandlePromoteAsync(new PromoteRequest(2, "a", 2, 60_000))).Promoted);
+        Assert.Equal(3, await forced!);
+        Assert.Equal((ReplicationRole.Primary, 3L, 3L), (b.Sw.Role, b.Sw.Epoch, b.Sw.GetEpochForSeq(3)));
+
+        var c = Open("c");
+        c.OnDetach = c.Sw.DetachDatabase;
+        await Assert.ThrowsAsync<InvalidOperationException>(c.Sw.ForcePromoteAsync);
+        Assert.Equal(ReplicationRole.Replica, c.Sw.Role);
+    }
+
+    [Fact]
     public void AcceptStream_FollowsOneStreamPerEpochAndAdoptsANewerOne()
     {
         var b = Open("b");
