@@ -15,8 +15,8 @@ public sealed class ReplicationRoleState
     private long _epoch;
     private long _promisedEpoch;   // highest epoch promised in an election
     private ReplicationRole _role;
-    private string _primaryId;
-    private string _handoffTarget;
+    private string? _primaryId;
+    private string? _handoffTarget;
     private readonly object _gate = new();
 
     // Which epoch owns each log range.
@@ -63,7 +63,7 @@ public sealed class ReplicationRoleState
     }
 
     /// <summary>The current primary's id, or null.</summary>
-    public string PrimaryId
+    public string? PrimaryId
     {
         get
         {
@@ -71,7 +71,7 @@ public sealed class ReplicationRoleState
         }
     }
 
-    public string HandoffTarget
+    public string? HandoffTarget
     {
         get
         {
@@ -92,7 +92,7 @@ public sealed class ReplicationRoleState
     }
 
     /// <summary>Set the current role/epoch. Epoch may only stay equal or increase.</summary>
-    public void Set(long epoch, ReplicationRole role, string primaryId, string handoffTarget = null)
+    public void Set(long epoch, ReplicationRole role, string primaryId, string? handoffTarget = null)
     {
         lock (_gate)
         {
