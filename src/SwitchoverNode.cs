@@ -575,7 +575,7 @@ public sealed class SwitchoverNode
                 throw new InvalidOperationException($"{_nodeId} detached its database before the promotion completed");
             // Entries already applied stay below the new epoch's first sequence. For example, at
             // sequence 500 the new epoch starts at 501.
-            _state.StartEpoch(_db!.GetLatestSequenceNumber() + 1, epoch);
+            _state.StartEpoch(_db.GetLatestSequenceNumber() + 1, epoch);
             _state.Set(epoch, ReplicationRole.Primary, _nodeId);
         }
         Writes.OpenGate();
