@@ -11,8 +11,8 @@ namespace RocksDbSharp;
 /// <para>
 /// Failover decides, from outside, that a node is no longer usable; it is rude to the node, and written for
 /// the day somebody decides <b>for</b> it. A switchover is the willing version: the node completes the
-/// writes it holds, the node that will take the role completes its log to the same point, and only then is
-/// the roles exchange. Nothing is refused that a node might have acknowledged, and nothing the new primary
+/// writes it holds, the node that will take the role completes its log to the same point, and only then are
+/// the roles exchanged. Nothing is refused that a node might have acknowledged, and nothing the new primary
 /// would have had to refuse is admitted.
 /// </para>
 /// <para>
@@ -503,7 +503,6 @@ public sealed class SwitchoverNode
                 // complete.
                 becameReplica = detached && _state.Role == ReplicationRole.Replica;
             }
-            // The applier was stopped but the node stayed a replica; listeners hear of it.
             if (becameReplica) RaiseRoleChanged();
         }
     }
